@@ -1,0 +1,7 @@
+namespace ELVIREN.Scrapers.Carfax
+{
+    public class CarfaxInfo
+    {
+        public string CompanyCode { get; set; } = null!;
+    }
+}

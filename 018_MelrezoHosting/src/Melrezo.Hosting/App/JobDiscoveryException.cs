@@ -1,0 +1,11 @@
+using System;
+
+namespace Melrezo.Hosting
+{
+    public class JobDiscoveryException : ApplicationException
+    {
+        public JobDiscoveryException(string error) : base(message: $"Could not discover processes. {error}")
+        {
+        }
+    }
+}
