@@ -70,13 +70,13 @@ namespace ELVIREN.Scrapers.HttpClient
 
         public async ValueTask<string> RenderHTML(string url)
         {
-            var response = await resilencePipeline.ExecuteAsync(ct => ExecuteGetAsync(url), default);
+            var response = await resilencePipeline.ExecuteAsync(ct => ExecuteGetAsync(url), CancellationToken.None);
             return await response.Content.ReadAsStringAsync();
         }
 
         public async ValueTask<string> RenderHTML(string url, string selector)
         {
-            var response = await resilencePipeline.ExecuteAsync(ct => ExecuteGetAsync(url), default);
+            var response = await resilencePipeline.ExecuteAsync(ct => ExecuteGetAsync(url), CancellationToken.None);
             return await response.Content.ReadAsStringAsync();
         }
 

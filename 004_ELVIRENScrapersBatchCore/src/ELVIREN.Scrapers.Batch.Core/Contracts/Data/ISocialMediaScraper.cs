@@ -1,10 +1,10 @@
-using ELVIREN.Scrapers.Batch.Domain;
+using ELVIREN.Scrapers.Core.Contract;
 using System.Data;
 
 namespace ELVIREN.Scrapers.Batch.Core.Contracts.Data
 {
     public interface ISocialMediaScraper
     {
-        Task<DataTable> GetReviews(string url, ExistingDataValidator validator);
+        Task<DataTable> GetReviews(string url, IExistingDataValidator validator);
     }
 }
