@@ -120,7 +120,7 @@ public class SocialMediaScraperService : SocialMediaMapper
                 _logger.LogDebug("New config loaded");
             }
 
-            var config = JsonConvert.DeserializeObject<ZapiInfo>(File.ReadAllText(configPath))!;
+            var config = JsonConvert.DeserializeObject<KukuiInfo>(File.ReadAllText(configPath))!;
             table = await kkScraper.GetZapiReviews(config, validator);
         }
         else

@@ -21,7 +21,7 @@ public class KukuiScraper : ISocialMediaScraper
         throw new System.NotSupportedException();
     }
 
-    public async Task<DataTable> GetZapiReviews(Models.ZapiInfo info, IExistingDataValidator validator)
+    public async Task<DataTable> GetZapiReviews(Models.KukuiInfo info, IExistingDataValidator validator)
     {
         ZapiScraper scraper = new ZapiScraper(pageRenderer, logger);
         return await scraper.GetReviews(info, validator);

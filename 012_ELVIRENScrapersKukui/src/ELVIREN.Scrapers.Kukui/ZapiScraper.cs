@@ -26,7 +26,7 @@ public class ZapiScraper
         this.logger = logger;
     }
 
-    public async Task<DataTable> GetReviews(ZapiInfo info, IExistingDataValidator validator)
+    public async Task<DataTable> GetReviews(KukuiInfo info, IExistingDataValidator validator)
     {
         DataTable output = DataTableUtils.CreateDefaultTable();
         string url = GetFormattedLink(info.ClientId, info.LocationId, "1");
@@ -107,7 +107,7 @@ public class ZapiScraper
         logger.LogDebug("Navigating to {URL}", url);
         IWebPageResponse response = await pageRenderer.GetResponse(url, res => regex.Match(res.Url).Success);
         NameValueCollection querystring = HttpUtility.ParseQueryString(response.Url);
-        var info = new ZapiInfo()
+        var info = new KukuiInfo()
         {
             ClientId = Regex.Match(response.Url, @"/clients/(.*?)/reviews").Groups[1].Value,
             LocationId = querystring["locationId"]
