@@ -15,6 +15,11 @@ namespace ELVIREN.Scrapers.Tekion
     {
         private ILogger<TekionScraper> logger;
 
+        public TekionScraper(ILogger<TekionScraper> logger) : base(logger)
+        {
+            this.logger = logger;
+        }
+
         public async IAsyncEnumerable<DataSet> GetData(OnlineScraperParams param)
         {
             if (string.Equals(param.ParentTableName, "Tekion_RO"))
@@ -363,17 +368,21 @@ namespace ELVIREN.Scrapers.Tekion
             foreach (var hit in hits.Children())
             {
                 DataRow row = output.NewRow();
-                MapStraightFields(hit, row);
-                if (row.IsNull("vehicleId"))
-                {
-                    row["vehicleId"] = hit.SelectToken("additionalDetail.vehicleInfo.id")?.Value<string>();
-                }
-                row["TotalDiscount"] = hit.SelectToken("invoice.customerPay.totalDiscount.amount")?.Value<decimal>();
-                row["Mileage"] = hit.SelectToken("additionalDetail.vehicleInfo.mileageOut")?.Value<string>();
+                MapRepairOrder(hit, row);
                 output.Rows.Add(row);
                 rows.Add(row);
             }
             return !validator.SkipOnMatchFound(rows);
+        }
+        internal void MapRepairOrder(JToken hit, DataRow row)
+        {
+            MapStraightFields(hit, row);
+            if (row.IsNull("vehicleId"))
+            {
+                row["vehicleId"] = hit.SelectToken("additionalDetail.vehicleInfo.id")?.Value<string>();
+            }
+            row["TotalDiscount"] = hit.SelectToken("invoice.customerPay.totalDiscount.amount")?.Value<decimal>();
+            row["Mileage"] = hit.SelectToken("additionalDetail.vehicleInfo.mileageOut")?.Value<string>();
         }
         private async IAsyncEnumerable<DataSet> ExtractVehicles(OnlineScraperParams param)
         {
