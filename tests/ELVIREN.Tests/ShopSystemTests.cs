@@ -4,6 +4,7 @@ using ELVIREN.Scrapers.Batch.Domain;
 using ELVIREN.Scrapers.Core.Contract;
 using ELVIREN.Scrapers.Core.Models;
 using ELVIREN.Scrapers.Tekion.Models;
+using ELVIREN.Scrapers.TireMasterView;
 using Microsoft.Extensions.Logging.Abstractions;
 using MySql.Data.MySqlClient;
 
@@ -90,5 +91,43 @@ public class ShopSystemTests
             [new(new(2024, 1, 1), new(2024, 1, 3)), new DateOnlyRange(new(2024, 1, 3), new(2024, 1, 4))],
             DateTimeUtils.GetRangeByDay(new DateOnly(2024, 1, 1), new DateOnly(2024, 1, 4), 2));
         Assert.Empty(DateTimeUtils.GetRangeByDay(new DateTime(2024, 1, 1), new DateTime(2024, 1, 1)));
+    }
+
+    [Fact]
+    public async Task TireMasterView_reads_its_database_chunk_by_chunk_leaving_out_rows_the_validators_hold()
+    {
+        using var sql = new SqlStandIn();
+        sql.Execute("TireMasterView", "CREATE TABLE dbo.AAAIntegration (OrderId INT, LocationId NVARCHAR(10), DateOfService DATETIME, ItemDescription NVARCHAR(50));" +
+            "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 150) " +
+            "INSERT INTO AAAIntegration SELECT i, 'L1', date('2024-01-01', '+' || i || ' days'), 'Tire' FROM n;" +
+            "INSERT INTO AAAIntegration VALUES (1, 'L2', '2024-01-01', 'Tire')");
+        var schema = new DataSet();
+        var ro = schema.Tables.Add("TireMasterView_RepairOrder");
+        ro.Columns.Add("BigId");
+        ro.Columns.Add("OrderId", typeof(int));
+        ro.Columns.Add("DateOfService", typeof(DateTime));
+        var items = schema.Tables.Add("TireMasterView_Items");
+        items.Columns.Add("BigId");
+        items.Columns.Add("ItemDescription");
+        var storedRo = ro.Clone();
+        storedRo.Rows.Add("C1", 150);
+
+        var param = new OnlineScraperParams
+        {
+            Account = Account($"127.0.0.1:{sql.Port}", "sa", "sa", "L1"),
+            ParentTableName = "TireMasterView_RepairOrder",
+            Schema = schema,
+            Validators = new Dictionary<string, IExistingDataValidator>
+            {
+                ["TireMasterView_RepairOrder"] = Validator(storedRo, "OrderId"),
+                ["TireMasterView_Items"] = Validator(items.Clone(), "ItemDescription"),
+            },
+        };
+        var chunks = await new TireMasterViewScraper(NullLogger<TireMasterViewScraper>.Instance).GetData(param).ToListAsync();
+
+        Assert.Equal([99, 50], chunks.Select(c => c.Tables["TireMasterView_RepairOrder"]!.Rows.Count));
+        Assert.Equal(149, (int)chunks[0].Tables["TireMasterView_RepairOrder"]!.Rows[0]["OrderId"]);
+        Assert.Equal("C1", chunks[1].Tables["TireMasterView_RepairOrder"]!.Rows[0]["BigId"]);
+        Assert.Equal([1, 0], chunks.Select(c => c.Tables["TireMasterView_Items"]!.Rows.Count));
     }
 }
