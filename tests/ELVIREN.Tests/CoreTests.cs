@@ -54,4 +54,17 @@ public class CoreTests
         Assert.Equal("direct:", await new Rotating([]).RenderHTML("http://x/"));
         await Assert.ThrowsAsync<AccessBlockedException>(() => new Rotating(["p1", "p2"], "p1", "p2").RenderHTML("http://x/").AsTask());
     }
+
+    [Fact]
+    public async Task HttpClientRendererWrapper_moves_to_the_next_proxy_when_the_first_is_blocked()
+    {
+        using var blocked = new WebStandIn("GET http://reviews.test/page page.html 403", new Dictionary<string, string> { ["page.html"] = "blocked" });
+        using var open = new WebStandIn("GET http://reviews.test/page page.html", new Dictionary<string, string> { ["page.html"] = "<p>reviews</p>" });
+        var renderer = new Scrapers.HttpClient.HttpClientRendererWrapper(new ProxyCredentials(), [blocked.Url, open.Url], Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+
+        Assert.Equal("<p>reviews</p>", await renderer.RenderHTML("http://reviews.test/page"));
+        Assert.Equal("<p>reviews</p>", await renderer.RenderHTML("http://reviews.test/page"));
+        Assert.Single(blocked.Requests);
+        Assert.Equal(2, open.Requests.Length);
+    }
 }

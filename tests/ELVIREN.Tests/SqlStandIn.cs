@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using ELVIREN.Scrapers.Batch.Core.Models;
 using Microsoft.Data.SqlClient;
 
@@ -15,17 +13,9 @@ public sealed class SqlStandIn : IDisposable
 
     public SqlStandIn()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        Port = StandIn.FreePort();
         var scripts = string.Concat(new[] { "AutoRepairSMS", "V2Reports", "CSI03" }.Select(db => $" --script {db}={Path.Combine(AppContext.BaseDirectory, "Schema", db + ".sql")}"));
-        process = Process.Start(new ProcessStartInfo("dotnet", $"{Path.Combine(AppContext.BaseDirectory, "SqlServer.dll")} --port {Port} --data {Folder}{scripts}")
-        { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        process.ErrorDataReceived += (_, e) => { if (e.Data != null) Console.Error.WriteLine(e.Data); };
-        process.BeginErrorReadLine();
-        if (process.StandardOutput.ReadLine()?.Contains("listening") != true)
-            throw new InvalidOperationException("the SQL Server stand-in did not start");
+        process = StandIn.Start("SqlServer.dll", $"--port {Port} --data {Folder}{scripts}");
     }
 
     public string ConnectionString(string database) => $"Server=127.0.0.1,{Port};Database={database};User ID=sa;Password=sa;Encrypt=False";
