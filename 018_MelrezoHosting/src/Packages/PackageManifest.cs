@@ -9,7 +9,6 @@ namespace Melrezo.Hosting.Packages
     {
         public string Name { get; set; }
 
-        [JsonConverter(typeof(VersionConverter))]
         public Version Version { get; set; }
         
         [JsonConverter(typeof(StringEnumConverter))]
