@@ -7,7 +7,7 @@
 //
 // URL is a full URL (https://host/path?query) or a path (/path?query) for clients that use this server as their base
 // URL; * in it matches anything. BODY-PIECE, where given, must stand in the request's body (paging by POST). The first
-// route that matches answers; nothing matching gets 404. Each request is written to requests.log in that folder.
+// route that matches answers (to pages of any origin, as the sites' APIs do); nothing matching gets 404. Each request is written to requests.log in that folder.
 //
 //   dotnet Web.dll --port 18080 --root ./answers [--ca ca.pem] [--ca-out ca.pem]
 using System.Net;
@@ -144,7 +144,7 @@ static async Task<string> ReadLine(Stream stream)
 
 static async Task Write(Stream stream, int status, string reason, string contentType, byte[] body)
 {
-    var head = $"HTTP/1.1 {status} {reason}\r\n" + (contentType.Length > 0 ? $"Content-Type: {contentType}\r\nContent-Length: {body.Length}\r\n" : "") + "\r\n";
+    var head = $"HTTP/1.1 {status} {reason}\r\n" + (contentType.Length > 0 ? $"Content-Type: {contentType}\r\nContent-Length: {body.Length}\r\nAccess-Control-Allow-Origin: *\r\n" : "") + "\r\n";
     await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
     await stream.WriteAsync(body);
     await stream.FlushAsync();

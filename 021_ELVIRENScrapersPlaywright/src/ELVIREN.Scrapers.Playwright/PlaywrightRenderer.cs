@@ -76,13 +76,13 @@ public sealed class PlaywrightRenderer : IWebPageRenderer, IAsyncDisposable, IDi
         var found = new TaskCompletionSource<IWebPageResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
         page.Response += async (_, response) =>
         {
-            string body;
-            try { body = await response.TextAsync(); } catch (PlaywrightException) { body = ""; }
-            var candidate = new WebPageResponse(response.Status, response.Url, "", body, body);
-            if (IsCorrectPage(candidate))
+            if (found.Task.IsCompleted || !IsCorrectPage(new WebPageResponse(response.Status, response.Url, "", "", "")))
             {
-                found.TrySetResult(candidate);
+                return;
             }
+            string body;
+            try { body = await response.TextAsync().WaitAsync(TimeSpan.FromSeconds(10)); } catch (Exception ex) when (ex is PlaywrightException or TimeoutException) { body = ""; }
+            found.TrySetResult(new WebPageResponse(response.Status, response.Url, "", body, body));
         };
         try
         {
