@@ -10,6 +10,7 @@ using MySql.Data.MySqlClient;
 
 namespace ELVIREN.Tests;
 
+[Collection("MariaDB")]
 public class ShopSystemTests
 {
     internal static DataRow Account(string url, string user, string password, string other)
