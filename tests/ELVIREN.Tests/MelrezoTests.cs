@@ -57,7 +57,7 @@ public sealed class MelrezoNode : IDisposable
         node.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         node.BeginOutputReadLine();
         node.BeginErrorReadLine();
-        for (var i = 0; i < 600 && !node.HasExited && !done(); i++) Thread.Sleep(200);
+        for (var i = 0; i < 200 && !node.HasExited && !done(); i++) Thread.Sleep(200);
         File.WriteAllText(Path.Combine(Folder, "shutdown"), "");
         if (!node.WaitForExit(60_000)) node.Kill(true);
         node.WaitForExit();
@@ -96,7 +96,7 @@ public class MelrezoTests
 
         var exit = node.Run(() => Events(ran).Any(e => e.StartsWith("exit")) && Events(cancelled).Length > 0 && node.Output.Contains("broken-job"));
 
-        Assert.Equal(0, exit);
+        Assert.True(exit == 0, node.Output);
         var events = Events(ran);
         Assert.StartsWith("start ", events[0]);
         Assert.Contains(events, e => e.StartsWith("log out 0 config {\"greeting\":\"hello\",\"melrezoApi\":{\"token\":\"k1\""));

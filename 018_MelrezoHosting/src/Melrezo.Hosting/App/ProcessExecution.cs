@@ -140,6 +140,7 @@ namespace Melrezo.Hosting
                 }
                 else
                 {
+                    await Task.Run(() => sysprocess.WaitForExit()); // the redirected output still on its way
                     this.ExitCode = sysprocess.ExitCode;
                 }
 
