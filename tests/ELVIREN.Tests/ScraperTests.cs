@@ -13,21 +13,20 @@ public class ScraperTests
 
     internal static HttpClientRendererWrapper Renderer() => new(new ProxyCredentials(), [], NullLogger.Instance);
 
-    private static string KukuiPage(int current, bool next, params string[] names) =>
+    private static string KukuiPage(int current, string next, params string[] names) =>
         "<html><meta itemprop='votes' content='3'>" + string.Concat(names.Select(n =>
             $"<div class='row review'><div class='author'><span>{n}</span></div><div class='date'><span>March 1, 2024</span></div>" +
             $"<div itemprop='reviewRating'><span>5</span></div><p itemprop='reviewBody'>Good &amp; fast</p></div>")) +
-        $"<div class='pager'><span class='currentpage'>{current}</span>{(next ? "<a href='/reviews?page=2'>2</a>" : "")}</div></html>";
+        $"<div class='pager'><span class='currentpage'>{current}</span>{(next == null ? "" : $"<a href='{next}'>2</a>")}</div></html>";
 
     [Fact]
     public async Task Kukui_automotive_reads_the_pages_of_the_address_it_is_given_until_the_total()
     {
-        using var site = new Listener(new Dictionary<string, string>
-        {
-            ["/reviews"] = KukuiPage(1, true, "Ann", "Bob"),
-            ["/reviews?page=2"] = KukuiPage(2, true, "Cy"),
-        });
-        var scraper = new AutomotiveScraper(new PrefixRenderer(Renderer(), site.Url), NullLogger.Instance);
+        var pages = new Dictionary<string, string>();
+        using var site = new Listener(pages);
+        pages["/reviews"] = KukuiPage(1, site.Url + "/reviews?page=2", "Ann", "Bob");
+        pages["/reviews?page=2"] = KukuiPage(2, site.Url + "/reviews?page=3", "Cy");
+        var scraper = new AutomotiveScraper(Renderer(), NullLogger.Instance);
 
         var table = await scraper.GetReviews(site.Url + "/reviews", EmptyValidator("Name"));
 
@@ -35,15 +34,5 @@ public class ScraperTests
         Assert.Equal("2024-03-01", table.Rows[0]["Date"]);
         Assert.Equal("Good & fast", table.Rows[0]["Comments"]);
         Assert.Equal(["/reviews", "/reviews?page=2"], site.Requests);
-    }
-
-    /// <summary>Turns the relative links that a page gives into addresses on the test's listener.</summary>
-    private class PrefixRenderer(Scrapers.Core.Contract.IWebPageRenderer inner, string root) : Scrapers.Core.Contract.IWebPageRenderer
-    {
-        private string Abs(string url) => url.StartsWith('/') ? root + url : url;
-        public ValueTask<Scrapers.Core.Contract.IWebPageResponse> GetResponse(string url, Func<Scrapers.Core.Contract.IWebPageResponse, bool> ok) => inner.GetResponse(Abs(url), ok);
-        public ValueTask<string> RenderHTML(string url) => inner.RenderHTML(Abs(url));
-        public ValueTask<string> RenderHTML(string url, string selector) => inner.RenderHTML(Abs(url), selector);
-        public void SetRequestHeaders(IEnumerable<KeyValuePair<string, string>> headers) => inner.SetRequestHeaders(headers);
     }
 }
