@@ -1,5 +1,6 @@
 using HtmlAgilityPack;
 using Microsoft.Extensions.Logging;
+using ELVIREN.Scrapers.Core;
 using ELVIREN.Scrapers.Core.Contract;
 using ELVIREN.Scrapers.Core.Utils;
 using System.Data;
@@ -11,40 +12,14 @@ namespace ELVIREN.Scrapers.DealerRater;
 // each review a div.review-entry with its date in div.review-date, its stars as a "rating-50" class,
 // its title in h3, its text in p.review-content and its author in span.notranslate ("- name");
 // the total in the page's schema.org reviewCount; the next page behind a[rel=next].
-public class DealerRaterScraper : ISocialMediaScraper
+public class DealerRaterScraper : ReviewPageScraper, ISocialMediaScraper
 {
-    private readonly IWebPageRenderer pageRenderer;
-    private readonly ILogger logger;
-
-    public DealerRaterScraper(IWebPageRenderer pageRenderer, ILogger<DealerRaterScraper> logger)
+    public DealerRaterScraper(IWebPageRenderer pageRenderer, ILogger<DealerRaterScraper> logger) : base(pageRenderer, logger)
     {
-        this.pageRenderer = pageRenderer;
-        this.logger = logger;
     }
 
-    public async Task<DataTable> GetReviews(string url, IExistingDataValidator validator)
+    protected override string ExtractPage(HtmlNode root, DataTable output, IExistingDataValidator validator)
     {
-        var output = DataTableUtils.CreateDefaultTable();
-        var nextPageUrl = url;
-        var pageNumber = 0;
-
-        while (!string.IsNullOrEmpty(nextPageUrl))
-        {
-            logger.LogDebug("Fetching page {Current}", ++pageNumber);
-            var html = await pageRenderer.RenderHTML(nextPageUrl);
-            var next = ExtractPage(html, output, validator);
-            nextPageUrl = string.IsNullOrEmpty(next) ? "" : new Uri(new Uri(url), next).ToString();
-        }
-
-        return output;
-    }
-
-    private string ExtractPage(string html, DataTable output, IExistingDataValidator validator)
-    {
-        var doc = new HtmlDocument();
-        doc.LoadHtml(html);
-        var root = doc.DocumentNode;
-
         var reviews = root.SelectNodes("//div[contains(@class, 'review-entry')]");
         if (reviews == null)
         {
@@ -70,13 +45,6 @@ public class DealerRaterScraper : ISocialMediaScraper
             output.Rows.Add(row);
             newRows.Add(row);
         }
-        logger.LogDebug("{Current}/{Total} scraped", output.Rows.Count, total);
-
-        var next = root.SelectSingleNode("//a[@rel='next']")?.GetAttributeValue("href", "") ?? "";
-        if ((total > 0 && output.Rows.Count >= total) || validator.SkipOnMatchFound(newRows))
-        {
-            return "";
-        }
-        return next;
+        return NextPage(root, output, newRows, total, validator);
     }
 }
