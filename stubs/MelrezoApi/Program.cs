@@ -104,7 +104,7 @@ while (true)
             {
                 "start" => $"start {e["pid"]}",
                 "log" => $"log {e["stream"]} {e["index"]} {e["line"]}",
-                "exit" => $"exit {e["exitCode"]}",
+                "exit" => $"exit {e["exitCode"]} {e["durationMilliseconds"]}",
                 "fail" => $"fail {e["error"]!.ToString(Formatting.None)}",
                 var type => type,
             });

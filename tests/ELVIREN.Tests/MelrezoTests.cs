@@ -88,6 +88,7 @@ public class MelrezoTests
             if [ "$1" = list ]; then echo '{"ClientVersion":"1.0","Jobs":[{"JobType":"Echo"}]}'; exit 0; fi
             echo "config $(tr -d ' \n' < "$2")"
             echo "to stderr" >&2
+            sleep 1.2
             exit 3
             """);
         var ran = node.AddRun("ran", echo, """{"jobType":"Echo","config":{"greeting":"hello"}}""");
@@ -101,7 +102,8 @@ public class MelrezoTests
         Assert.StartsWith("start ", events[0]);
         Assert.Contains(events, e => e.StartsWith("log out 0 config {\"greeting\":\"hello\",\"melrezoApi\":{\"token\":\"k1\""));
         Assert.Contains("log err 0 to stderr", events);
-        Assert.Equal("exit 3", events[^1]);
+        Assert.Matches("^exit 3 ", events[^1]);
+        Assert.InRange(long.Parse(events[^1].Split(' ')[2]), 1200, 60_000);
         Assert.Equal(["abort"], Events(cancelled));
         Assert.Empty(Events(broken));
         Assert.Contains("no jobs here", node.Output);
@@ -149,7 +151,7 @@ public class MelrezoTests
 
         Assert.Equal(0, node.Run(() => Events(run).Any(e => e.StartsWith("exit"))));
         Assert.StartsWith("start ", Events(run)[0]);
-        Assert.True(Events(run)[^1] == "exit 0", string.Join("\n", Events(run)));
+        Assert.True(Events(run)[^1].StartsWith("exit 0 "), string.Join("\n", Events(run)));
         Assert.Equal(2, sql.Query("CSI03", "SELECT * FROM Shops").Rows.Count);
     }
 }

@@ -303,7 +303,7 @@ namespace Melrezo.Hosting
                 await accumulator.DisposeAsync();
 
                 logger.LogInformation($"{instance.InstanceId} {instance.JobType} Exited with code {runner.ExitCode ?? -1}");
-                await progress.ExitApp(runner.ExitCode ?? -1, runner.TimedOut, (long)runner.RunDuration.Milliseconds);
+                await progress.ExitApp(runner.ExitCode ?? -1, runner.TimedOut, (long)runner.RunDuration.TotalMilliseconds);
             }
             catch (Exception ex)
             {
