@@ -112,11 +112,12 @@ public class ShopJobTests
     {
         using var sql = new SqlStandIn();
         sql.Execute("TireMasterView", "CREATE TABLE AAAIntegration (OrderId INT, LocationId NVARCHAR(10), DateOfService DATETIME, Total DECIMAL(18,2), ItemDescription NVARCHAR(50));" +
-            "INSERT INTO AAAIntegration VALUES (1, 'L1', '2024-01-01', 10, 'Tire'), (2, 'L1', '2024-01-02', 10, 'Valve'), (3, 'L2', '2024-01-02', 5, 'Tire')");
+            "INSERT INTO AAAIntegration VALUES (1, 'L1', '2024-01-01', 10, 'Tire'), (2, 'L1', '2024-01-02', 10, 'Valve'), (2, 'L1', '2024-01-02', 10, 'Tire'), (3, 'L2', '2024-01-02', 5, 'Tire')");
 
         var counts = Run(sql, null, "TireMasterView", $"127.0.0.1:{sql.Port}", "sa", "sa", "L1", Details("TireMasterView_RepairOrder", "OrderId", "TireMasterView_Items:OrderId,ItemDescription"));
 
         Assert.Equal(2, counts["TireMasterView_RepairOrder"]);
-        Assert.Equal(["Tire", "Valve"], sql.Query("AutoRepairSMS", "SELECT ItemDescription FROM TireMasterView_Items ORDER BY ItemDescription").AsEnumerable().Select(r => r[0]));
+        Assert.Single(sql.Query("AutoRepairSMS", "SELECT * FROM TireMasterView_RepairOrder WHERE OrderId = 2").Rows);
+        Assert.Equal(["Tire", "Tire", "Valve"], sql.Query("AutoRepairSMS", "SELECT ItemDescription FROM TireMasterView_Items ORDER BY ItemDescription").AsEnumerable().Select(r => r[0]));
     }
 }

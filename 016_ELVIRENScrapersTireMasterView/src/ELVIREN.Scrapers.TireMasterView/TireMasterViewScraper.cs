@@ -26,6 +26,7 @@ public class TireMasterViewScraper : IOnlineSMSScraper
         var client = new TireMasterViewClient(logger, GetConnectionString(param.Account));
         var locationId = param.Account["Other"].ToString()!;
         var customerId = param.Account["CustomerID"].ToString()!;
+        var given = new HashSet<string>();
 
         foreach (var chunk in client.GetSourceData(locationId))
         {
@@ -34,7 +35,7 @@ public class TireMasterViewScraper : IOnlineSMSScraper
             {
                 if (Tables.Contains(table.TableName))
                 {
-                    Fill(table, chunk, param.Validators[table.TableName], table.TableName == param.ParentTableName, customerId);
+                    Fill(table, chunk, param.Validators[table.TableName], table.TableName == param.ParentTableName, customerId, given);
                 }
             }
             logger.LogDebug("{Count} source rows read", chunk.Rows.Count);
@@ -43,8 +44,8 @@ public class TireMasterViewScraper : IOnlineSMSScraper
         await Task.CompletedTask;
     }
 
-    // the parent's rows are checked at export, so here they are only compared; the children's are added
-    private static void Fill(DataTable table, DataTable source, IExistingDataValidator validator, bool isParent, string customerId)
+    // the parent's rows are checked at export, so here they are only compared, and given once (an order has a row per item); the children's are added
+    private static void Fill(DataTable table, DataTable source, IExistingDataValidator validator, bool isParent, string customerId, HashSet<string> given)
     {
         var columns = table.Columns.Cast<DataColumn>().Where(c => source.Columns.Contains(c.ColumnName)).ToList();
         foreach (DataRow sourceRow in source.Rows)
@@ -58,7 +59,7 @@ public class TireMasterViewScraper : IOnlineSMSScraper
             {
                 row["BigId"] = customerId;
             }
-            if (isParent ? !validator.Contains(row) : validator.Add(row))
+            if (isParent ? !validator.Contains(row) && given.Add(string.Join("\u001f", row.ItemArray)) : validator.Add(row))
             {
                 table.Rows.Add(row);
             }
