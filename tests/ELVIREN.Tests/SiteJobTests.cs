@@ -3,13 +3,16 @@ namespace ELVIREN.Tests;
 /// <summary>Each review site as a batch job: an account in V2Reports, its pages from the web stand-in, reviews in CSI03.</summary>
 public class SiteJobTests
 {
-    private static DataTable Run(string site, string url, string routes, Dictionary<string, string> files, string layout = "", bool browser = false)
+    /// <param name="blockingProxyFirst">a proxy that answers 403 to everything stands first in proxies.txt</param>
+    private static DataTable Run(string site, string url, string routes, Dictionary<string, string> files, string layout = "", bool browser = false, bool blockingProxyFirst = false)
     {
         using var sql = new SqlStandIn();
         using var web = new WebStandIn(routes, files);
+        using var blocking = blockingProxyFirst ? new WebStandIn("GET * blocked.html 403", new Dictionary<string, string> { ["blocked.html"] = "blocked" }, web.CaFile) : null;
         using var chromium = browser ? new Chromium() : null;
         sql.Execute("V2Reports", $"INSERT INTO AcnmSMLoginInfo (AccID, CustomerID, SMSite, Url, Layout) VALUES ('A1', 'C1', '{site}', '{url}', '{layout}')");
         var batch = new BatchRun(web);
+        if (blocking != null) File.WriteAllText(Path.Combine(batch.Folder, "proxies.txt"), $"{blocking.Url}\n{web.Url}\n");
         var config = BatchRun.Config(sql, "SocialMediaScraper", BatchJobTests.ReviewJob(site));
         if (chromium != null) config["Playwright"] = new { chromium.RemoteURL };
 
@@ -18,6 +21,7 @@ public class SiteJobTests
         batch.Run(config);
         Assert.Equal(first.Rows.Count, sql.Query("CSI03", "SELECT * FROM SMReviews").Rows.Count);
         Assert.Equal("exported", sql.Query("V2Reports", "SELECT Status FROM AcnmSMLoginInfo").Rows[0][0]);
+        Assert.True(blocking == null || blocking.Requests.Length > 0);
         return first;
     }
 
@@ -89,8 +93,8 @@ public class SiteJobTests
             $"<ul><li class='y-css-1sqelp2'><div class='y-css-mhg9c5'><div class='y-css-dnttlc' aria-label='4 star rating'></div><a class='y-css-1x1e1r2'>{name}</a>" +
             "<span class='y-css-1wfz87z'>Austin, TX</span><span class='y-css-1d8mpv1'>Jun 1, 2024</span><div class='y-css-1pnalxe'><p><span class='raw__09f24__T4Ezm'>Solid</span></p></div></div></li></ul>" +
             $"<div class='pagination'>{next}</div>";
-        AssertRows(Run("Yelp", "https://www.yelp.com/biz/shop", "GET https://www.yelp.com/biz/shop?sort_by=date_desc p1.html\nGET https://www.yelp.com/biz/shop?start=10 p2.html",
-            new() { ["p1.html"] = Page("Ann", "<a class='next-link' href='/biz/shop?start=10'>next</a>"), ["p2.html"] = Page("Bob", "") }, browser: true),
+        AssertRows(Run("Yelp", "https://www.yelp.com/biz/shop", "GET https://www.yelp.com/biz/shop?sort_by=date_desc p1.html\nGET https://www.yelp.com/biz/shop?sort_by=date_desc&start=10 p2.html",
+            new() { ["p1.html"] = Page("Ann", "<a class='next-link' href='/biz/shop?sort_by=date_desc&start=10'>next</a>"), ["p2.html"] = Page("Bob", "") }, browser: true),
             "Ann|2024-06-01|Solid|4", "Bob|2024-06-01|Solid|4");
     }
 
@@ -101,7 +105,7 @@ public class SiteJobTests
     {
         AssertRows(Run("Kukui", "https://shop.test/reviews",
             "GET https://shop.test/reviews page.html\nGET https://zapi.kukui.com/api/v1/clients/c1/reviews?pageNumber=1&pageSize=100&locationId=7 zapi.json 200 application/json",
-            new() { ["page.html"] = "<script>fetch('https://zapi.kukui.com/api/v1/clients/c1/reviews?pageNumber=1&pageSize=100&locationId=7')</script>", ["zapi.json"] = Zapi }, "ZAPI", browser: true),
+            new() { ["page.html"] = "<script>fetch('https://zapi.kukui.com/api/v1/clients/c1/reviews?pageNumber=1&pageSize=100&locationId=7')</script>", ["zapi.json"] = Zapi }, "ZAPI", browser: true, blockingProxyFirst: true),
             "Ann Lee|2024-07-01|Top|5", "Bob Ray|2024-07-02|Ok|4");
     }
 

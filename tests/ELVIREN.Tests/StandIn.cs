@@ -36,14 +36,14 @@ public sealed class WebStandIn : IDisposable
     public string Url { get; }
     public string CaFile => Path.Combine(Folder, "ca.pem");
 
-    /// <param name="routes">routes.txt's lines; files: the answers, by name.</param>
-    public WebStandIn(string routes, IDictionary<string, string> files)
+    /// <param name="routes">routes.txt's lines; files: the answers, by name; ca: another stand-in's CA, to sign with too.</param>
+    public WebStandIn(string routes, IDictionary<string, string> files, string ca = null)
     {
         File.WriteAllText(Path.Combine(Folder, "routes.txt"), routes);
         foreach (var (name, text) in files) File.WriteAllText(Path.Combine(Folder, name), text);
         var port = StandIn.FreePort();
         Url = $"http://127.0.0.1:{port}";
-        process = StandIn.Start("Web.dll", $"--port {port} --root {Folder} --ca-out {CaFile}");
+        process = StandIn.Start("Web.dll", $"--port {port} --root {Folder} --ca-out {CaFile}" + (ca == null ? "" : $" --ca {ca}"));
     }
 
     public string[] Requests => File.Exists(Path.Combine(Folder, "requests.log")) ? File.ReadAllLines(Path.Combine(Folder, "requests.log")) : [];

@@ -88,7 +88,7 @@ namespace ELVIREN.Scrapers.Yelp
                 return "";
             }
 
-            var nextPageURL = navigation[0].GetAttributeValue("href", "");
+            var nextPageURL = HtmlEntity.DeEntitize(navigation[0].GetAttributeValue("href", ""));
             if (string.IsNullOrEmpty(nextPageURL) || validator.SkipOnMatchFound(newData))
             {
                 return "";

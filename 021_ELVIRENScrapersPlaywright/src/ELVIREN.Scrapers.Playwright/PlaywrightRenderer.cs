@@ -51,17 +51,21 @@ public sealed class PlaywrightRenderer : IWebPageRenderer, IAsyncDisposable, IDi
         try
         {
             logger?.LogDebug("Rendering {URL}", url);
-            var response = await page.GotoAsync(url, new PageGotoOptions { WaitUntil = waitForNetworkIdle ? WaitUntilState.NetworkIdle : WaitUntilState.Load });
-            if (response != null && response.Status >= 400 && response.Status != 429)
-            {
-                throw new AccessBlockedException();
-            }
+            ThrowWhenBlocked(await page.GotoAsync(url, new PageGotoOptions { WaitUntil = waitForNetworkIdle ? WaitUntilState.NetworkIdle : WaitUntilState.Load }));
             await ready(page);
             return await page.ContentAsync();
         }
         finally
         {
             await page.CloseAsync();
+        }
+    }
+
+    private static void ThrowWhenBlocked(IResponse response)
+    {
+        if (response != null && response.Status >= 400 && response.Status != 429)
+        {
+            throw new AccessBlockedException();
         }
     }
 
@@ -86,7 +90,7 @@ public sealed class PlaywrightRenderer : IWebPageRenderer, IAsyncDisposable, IDi
         };
         try
         {
-            await page.GotoAsync(navigateURL);
+            ThrowWhenBlocked(await page.GotoAsync(navigateURL));
             return await found.Task.WaitAsync(TimeSpan.FromSeconds(60));
         }
         finally
