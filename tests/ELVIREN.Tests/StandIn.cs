@@ -36,7 +36,7 @@ public sealed class WebStandIn : IDisposable
     public string Url { get; }
     public string CaFile => Path.Combine(Folder, "ca.pem");
 
-    /// <param name="routes">routes.txt's lines; files: the answers, by name; ca: another stand-in's CA, to sign with too.</param>
+    /// <param name="routes">routes.txt's lines; files: the answers, by name; ca: another stand-in's CA (its ca.pem, key included), signed with instead of a new one.</param>
     public WebStandIn(string routes, IDictionary<string, string> files, string ca = null)
     {
         File.WriteAllText(Path.Combine(Folder, "routes.txt"), routes);
