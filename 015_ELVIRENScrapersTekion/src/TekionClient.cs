@@ -66,6 +66,7 @@ namespace ELVIREN.Scrapers.Tekion
                 Content = new StringContent(JsonConvert.SerializeObject(loginPayload), Encoding.UTF8, new System.Net.Http.Headers.MediaTypeHeaderValue("application/json"))
             };
             var response = await client.SendAsync(request);
+            response.EnsureSuccessStatusCode();
             var result = await response.Content.ReadAsStringAsync();
             RestoreSession(result);
             return result;
@@ -209,6 +210,7 @@ namespace ELVIREN.Scrapers.Tekion
                 return response;
             });
 
+            result.EnsureSuccessStatusCode();
             var responseBody = await result.Content.ReadAsStringAsync();
             return JToken.Parse(responseBody);
         }
@@ -224,6 +226,7 @@ namespace ELVIREN.Scrapers.Tekion
                 return response;
                 
             });
+            jobResponse.EnsureSuccessStatusCode();
             var responseBody = await jobResponse.Content.ReadAsStringAsync();
             return JToken.Parse(responseBody);
         }

@@ -62,6 +62,7 @@ public class AllDataOnlineClient
         }
 
         var authen = new CookieAuthenticator(response.Cookies);
+        Client.Dispose();
         Client = CreateRestClient(url, authen);
     }
 
@@ -103,6 +104,7 @@ public class AllDataOnlineClient
         var request = new RestRequest("/ADAG/sso/logout");
         var response = await Client.ExecuteGetAsync(request);
         _logger.LogDebug(response.Content);
+        Client.Dispose();
         Client = null;
     }
 
@@ -123,7 +125,7 @@ public class AllDataOnlineClient
             .AddQueryParameter("complete", true)
             .AddQueryParameter("sort", "update%20date%20desc", false);
         return (await _pipeline.ExecuteAsync(async ct => await Client.ExecuteGetAsync(request, ct)))
-            .Content;
+            .ThrowIfError().Content;
     }
 
     public async Task<string> GetRepairOrderDetailsAsync(long id)
@@ -137,6 +139,7 @@ public class AllDataOnlineClient
 
         var request = new RestRequest($"/ADAG/shopmgr/documents/{id}");
         var response = await _pipeline.ExecuteAsync(async ct => await Client.ExecuteGetAsync(request, ct));
+        response.ThrowIfError();
         _detailsCache[id] = response.Content;
 
         return response.Content;

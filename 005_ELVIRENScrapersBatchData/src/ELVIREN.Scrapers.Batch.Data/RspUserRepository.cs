@@ -16,7 +16,7 @@ public class RspUserRepository(
     public DataTable GetUsers()
     {
         logger.LogDebug("Fetching rsp users");
-        using var adapter = new SqlDataAdapter("SELECT x.* FROM MD.dbo.RSPMLogin LIMIT 1", connectionStrings.V2ReportsConnectionString);
+        using var adapter = new SqlDataAdapter("SELECT TOP 1 x.* FROM MD.dbo.RSPMLogin x", connectionStrings.V2ReportsConnectionString);
         var dataTable = new DataTable();
         adapter.Fill(dataTable);
         return dataTable;

@@ -13,6 +13,7 @@ namespace ELVIREN.Scrapers.Batch.Core.Constants
             Google,
             Yelp,
             Carwise,
+            Carfax,
             Kukui,
             SureCritic
         ];
