@@ -5,7 +5,7 @@ namespace ELVIREN.Tests;
 public class QueryBuilderTests
 {
     [Fact]
-    public void OnlineSMS_query_filters_customers_and_looks_back_only_over_unlisted_customers()
+    public void OnlineSMS_query_filters_customers_and_looks_back_unless_customers_are_named()
     {
         var looked = new OnlineSMSQueryStringBuilder("Tekion", 10).FilterTables(["Tekion_RO", "Tekion_Jobs"], 3);
         var sql = looked.Build();
@@ -16,7 +16,7 @@ public class QueryBuilderTests
 
         var excluded = new OnlineSMSQueryStringBuilder("Tekion", 0).FilterCustomer("C1, C2", false).FilterTables(["Tekion_RO"], 3).Build();
         Assert.Contains("AND CustomerID NOT IN (@Customer1, @Customer2)", excluded);
-        Assert.DoesNotContain("EXISTS", excluded);
+        Assert.Contains("NOT EXISTS", excluded);
 
         var included = new OnlineSMSQueryStringBuilder("Tekion", 0).FilterCustomer("C1", true).FilterTables(["Tekion_RO"], 3).Build();
         Assert.StartsWith("SELECT *", included);

@@ -58,7 +58,7 @@ internal class OnlineSMSQueryStringBuilder
         }
         tabCount--;
 
-        if (!customerFiltered)
+        if (includeOrExclude)
         {
             customerFiltered = true;
         }
