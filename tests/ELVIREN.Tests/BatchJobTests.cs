@@ -15,7 +15,7 @@ public class BatchJobTests
         Assert.Equal(["SocialMediaScraper", "OnlineSMSScraper", "VinDecoder", "TableSync"], jobs["Jobs"]!.Select(j => (string)j["JobType"]!));
     }
 
-    private static string GooglePage(string nextToken, params string[] names) =>
+    internal static string GooglePage(string nextToken, params string[] names) =>
         "<html><style></style><span class='z5jxId'>3 reviews</span><span class='Aq14fc'>4.7</span>" + string.Concat(names.Select(n =>
             $"<div class='gws-localreviews__google-review'><div class='jxjCjc'><div><a>{n}</a></div><div></div><div><div><div>" +
             "<div><span aria-label='Rated 5.0 out of 5,'></span><span>a week ago</span></div><div><span>Great &amp; quick</span></div>" +

@@ -111,6 +111,10 @@ namespace ELVIREN.Scrapers.Carfax
         private static string ExtractPage(HtmlNode node, DataTable output, IExistingDataValidator validator)
         {
             var nodes = node.SelectNodes("//section[@class='review-item_card__pvmIS']");
+            if (nodes == null)
+            {
+                return "";
+            }
 
             List<DataRow> newRows = new(nodes.Count);
 
@@ -119,7 +123,7 @@ namespace ELVIREN.Scrapers.Carfax
                 var rating = r.SelectSingleNode(".//div[@class='review-item_cardRow__OV2vE']/div[1]").GetAttributeValue("aria-label", "");
                 var username = r.SelectSingleNode(".//span[@class='review-item_user__Eo3Vz']").GetDirectInnerText();
                 var date = r.SelectNodes(".//div/span/span[2]")[0].GetDirectInnerText().Replace("on ", "");
-                var comments = r.SelectSingleNode(".//span[@class='review-item_message__EtvKw']").GetDirectInnerText();
+                var comments = r.SelectSingleNode(".//span[@class='review-item_message__EtvKw']")?.GetDirectInnerText();
 
                 var row = output.NewRow();
                 row["Name"] = ReviewUtils.FormatText(username);
@@ -151,8 +155,8 @@ namespace ELVIREN.Scrapers.Carfax
         {
             var company = GetJObject(node);
 
-            var ratingValue = company.SelectToken("aggregateRating.ratingValue").Value<string>();
-            var totalReviews = company.SelectToken("aggregateRating.reviewCount").Value<int>();
+            var ratingValue = company?.SelectToken("aggregateRating.ratingValue")?.Value<string>();
+            var totalReviews = company?.SelectToken("aggregateRating.reviewCount")?.Value<int>() ?? 0;
 
             _logger.LogInformation("Overall Rating: {OverallRating}, Total Reviews: {TotalReviews}", ratingValue, totalReviews);
 
@@ -162,6 +166,10 @@ namespace ELVIREN.Scrapers.Carfax
         private static JToken? GetJObject(HtmlNode node)
         {
             var nodes = node.SelectNodes("//script[@type=\"application/ld+json\"]");
+            if (nodes == null)
+            {
+                return null;
+            }
             foreach (var n in nodes)
             {
                 var data = n.InnerHtml;

@@ -53,6 +53,10 @@ public class CarwiseScraper : ISocialMediaScraper
         }
 
         HtmlAgilityPack.HtmlNodeCollection reviews = page.SelectNodes("//div[@itemprop='review']");
+        if (reviews == null)
+        {
+            return "";
+        }
 
         List<DataRow> newRows = new(reviews.Count);
         foreach (HtmlAgilityPack.HtmlNode review in reviews)

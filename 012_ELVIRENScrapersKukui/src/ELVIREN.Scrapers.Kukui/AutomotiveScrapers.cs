@@ -52,6 +52,10 @@ public class AutomotiveScraper : ISocialMediaScraper
         int reviewCount = ReviewUtils.ParseInteger(count);
 
         var reviews = root.SelectNodes("//div[@class='row review']");
+        if (reviews == null)
+        {
+            return "";
+        }
         List<DataRow> newRows = new List<DataRow>(reviews.Count);
         foreach (HtmlNode review in reviews)
         {

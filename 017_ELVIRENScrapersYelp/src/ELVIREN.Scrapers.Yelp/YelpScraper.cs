@@ -58,6 +58,10 @@ namespace ELVIREN.Scrapers.Yelp
         private string ExtractPage(HtmlNode root, DataTable table, IExistingDataValidator validator)
         {
             var hotels = root.SelectNodes("//ul/li[contains(@class,'y-css-1sqelp2')]/div[contains(@class, 'y-css-mhg9c5')]");
+            if (hotels == null)
+            {
+                return "";
+            }
             var newData = new List<DataRow>(hotels.Count);
 
             foreach (var hotel in hotels)

@@ -73,6 +73,10 @@ public class GoogleScraper: ISocialMediaScraper
     private string ExtractPage(HtmlNode documentNode, DataTable output, IExistingDataValidator validator)
     {
         var review = documentNode.SelectNodes(_xPath["getReviews"]);
+        if (review == null)
+        {
+            return "";
+        }
         var rows = new List<DataRow>(review.Count);
 
         foreach (var r in review)
@@ -141,7 +145,7 @@ public class GoogleScraper: ISocialMediaScraper
     private static string GetNextPageToken(HtmlNode node)
     {
         //div[@Next Page Attribute and Token]
-        return node.SelectSingleNode("//div[@data-next-page-token]").GetAttributeValue("data-next-page-token", "");
+        return node.SelectSingleNode("//div[@data-next-page-token]")?.GetAttributeValue("data-next-page-token", "");
     }
 
     private int GetTotalReviews(HtmlNode doc)

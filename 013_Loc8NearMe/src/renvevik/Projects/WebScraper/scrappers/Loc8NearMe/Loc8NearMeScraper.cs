@@ -153,6 +153,8 @@ public class Loc8NearMeScraper : ISocialMediaScraper
     {
         // select all review nodes
         var reviewNodes = root.SelectNodes("//div[contains(@class, 'recomend')]//ul[contains(@class, 'popular-list')]/li");
+        if (reviewNodes == null)
+            return false;
 
         // create list
         var list = new List<DataRow>(reviewNodes.Count);
@@ -162,7 +164,7 @@ public class Loc8NearMeScraper : ISocialMediaScraper
         {
             // get node properties
             var ratingNodes = node.SelectNodes(".//span[contains(@class, 'checked')]");
-            var dateAndPosterParts = node.SelectSingleNode(".//span[@class='pb_loc']/i").GetDirectInnerText().Split("by");
+            var dateAndPosterParts = node.SelectSingleNode(".//span[@class='pb_loc']/i").GetDirectInnerText().Split("by", 2);
             var date = dateAndPosterParts.ElementAtOrDefault(0);
             var poster = dateAndPosterParts.ElementAtOrDefault(1);
             var comment = node.SelectSingleNode("./div[2]").GetDirectInnerText();
@@ -172,7 +174,7 @@ public class Loc8NearMeScraper : ISocialMediaScraper
             row["Name"] = poster.FormatText();
             row["Date"] = date.FormatDate();
             row["Comments"] = comment.FormatText();
-            row["Rating"] = ratingNodes.Count.ToString();
+            row["Rating"] = (ratingNodes?.Count ?? 0).ToString();
 
             // add row to the table
             output.Rows.Add(row);
