@@ -3,16 +3,17 @@ namespace ELVIREN.Tests;
 /// <summary>Each review site as a batch job: an account in V2Reports, its pages from the web stand-in, reviews in CSI03.</summary>
 public class SiteJobTests
 {
-    /// <param name="blockingProxyFirst">a proxy that answers 403 to everything stands first in proxies.txt</param>
+    /// <param name="blockingProxyFirst">a proxy that answers 403 to everything, then one that answers 429 to the url, stand first in proxies.txt</param>
     private static DataTable Run(string site, string url, string routes, Dictionary<string, string> files, string layout = "", bool browser = false, bool blockingProxyFirst = false)
     {
         using var sql = new SqlStandIn();
         using var web = new WebStandIn(routes, files);
         using var blocking = blockingProxyFirst ? new WebStandIn("GET * blocked.html 403", new Dictionary<string, string> { ["blocked.html"] = "blocked" }, web.CaFile) : null;
+        using var throttling = blockingProxyFirst ? new WebStandIn($"GET {url} slow.html 429", new Dictionary<string, string> { ["slow.html"] = "too many requests" }, web.CaFile) : null;
         using var chromium = browser ? new Chromium() : null;
         sql.Execute("V2Reports", $"INSERT INTO AcnmSMLoginInfo (AccID, CustomerID, SMSite, Url, Layout) VALUES ('A1', 'C1', '{site}', '{url}', '{layout}')");
         var batch = new BatchRun(web);
-        if (blocking != null) File.WriteAllText(Path.Combine(batch.Folder, "proxies.txt"), $"{blocking.Url}\n{web.Url}\n");
+        if (blocking != null) File.WriteAllText(Path.Combine(batch.Folder, "proxies.txt"), $"{blocking.Url}\n{throttling.Url}\n{web.Url}\n");
         var config = BatchRun.Config(sql, "SocialMediaScraper", BatchJobTests.ReviewJob(site));
         if (chromium != null) config["Playwright"] = new { chromium.RemoteURL };
 
@@ -21,7 +22,7 @@ public class SiteJobTests
         batch.Run(config);
         Assert.Equal(first.Rows.Count, sql.Query("CSI03", "SELECT * FROM SMReviews").Rows.Count);
         Assert.Equal("exported", sql.Query("V2Reports", "SELECT Status FROM AcnmSMLoginInfo").Rows[0][0]);
-        Assert.True(blocking == null || blocking.Requests.Length > 0);
+        Assert.True(blocking == null || (blocking.Requests.Length > 0 && throttling.Requests.Length > 0));
         return first;
     }
 

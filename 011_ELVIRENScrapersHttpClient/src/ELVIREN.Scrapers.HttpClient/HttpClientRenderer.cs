@@ -71,12 +71,20 @@ namespace ELVIREN.Scrapers.HttpClient
         public async ValueTask<string> RenderHTML(string url)
         {
             var response = await resilencePipeline.ExecuteAsync(ct => ExecuteGetAsync(url), CancellationToken.None);
+            if (response.StatusCode == HttpStatusCode.TooManyRequests)
+            {
+                throw new AccessBlockedException();
+            }
             return await response.Content.ReadAsStringAsync();
         }
 
         public async ValueTask<string> RenderHTML(string url, string selector)
         {
             var response = await resilencePipeline.ExecuteAsync(ct => ExecuteGetAsync(url), CancellationToken.None);
+            if (response.StatusCode == HttpStatusCode.TooManyRequests)
+            {
+                throw new AccessBlockedException();
+            }
             return await response.Content.ReadAsStringAsync();
         }
 

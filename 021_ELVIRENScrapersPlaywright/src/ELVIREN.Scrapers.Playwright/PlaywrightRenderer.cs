@@ -63,7 +63,7 @@ public sealed class PlaywrightRenderer : IWebPageRenderer, IAsyncDisposable, IDi
 
     private static void ThrowWhenBlocked(IResponse response)
     {
-        if (response != null && response.Status >= 400 && response.Status != 429)
+        if (response != null && response.Status >= 400)
         {
             throw new AccessBlockedException();
         }
