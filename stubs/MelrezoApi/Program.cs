@@ -3,7 +3,8 @@
 // It hands out the runs it is given in a folder, one folder a run under runs/: package.zip (with its
 // melrezo.manifest.json) and run.json ({"jobType": ..., "config": {...}, "cancelled": false}); it writes each run's
 // instance id to instance.txt there once assigned, and what the run reported to events.log there, one line an event
-// (start, log, exit, fail, abort). A file named shutdown in the folder asks the node to shut down. Calls without
+// (start, log, exit, fail, abort). A file named shutdown in the folder asks the node to shut down; while a file named
+// timeout is there, the node's polls are answered 409 (the node timed out) and its connects 503. Calls without
 // "Authorization: Bearer <key>" are refused with 401.
 //
 //   dotnet MelrezoApi.dll --port 18090 --folder ./melrezo --key KEY
@@ -60,6 +61,8 @@ while (true)
     Match m;
     lock (listener)
     {
+        if (File.Exists(Path.Combine(folder, "timeout")) && (path == "/api/nodes/connect" || path.EndsWith("/assign")))
+            return path == "/api/nodes/connect" ? (503, new { message = "unavailable" }) : (409, new { message = "node timed out" });
         if (path == "/api/nodes/connect") return (200, new { id = Guid.NewGuid(), organization = "org1", cluster = "default" });
         if (Regex.IsMatch(path, "^/api/[^/]+/nodes/[^/]+/disconnect$")) return (200, new { });
         if (Regex.IsMatch(path, "^/api/[^/]+/nodes/[^/]+/assign$"))

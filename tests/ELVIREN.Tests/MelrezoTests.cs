@@ -95,7 +95,7 @@ public class MelrezoTests
         var cancelled = node.AddRun("cancelled", echo, """{"jobType":"Echo","config":{},"cancelled":true}""");
         var broken = node.AddRun("broken", Package("broken-job", "echo 'no jobs here' >&2; exit 1"), """{"jobType":"Echo","config":{}}""");
 
-        var exit = node.Run(() => Events(ran).Any(e => e.StartsWith("exit")) && Events(cancelled).Length > 0 && node.Output.Contains("broken-job"));
+        var exit = node.Run(() => Events(ran).Any(e => e.StartsWith("exit")) && Events(cancelled).Length > 0 && Events(broken).Length > 0);
 
         Assert.True(exit == 0, node.Output);
         var events = Events(ran);
@@ -105,11 +105,56 @@ public class MelrezoTests
         Assert.Matches("^exit 3 ", events[^1]);
         Assert.InRange(long.Parse(events[^1].Split(' ')[2]), 1200, 60_000);
         Assert.Equal(["abort"], Events(cancelled));
-        Assert.Empty(Events(broken));
-        Assert.Contains("no jobs here", node.Output);
+        Assert.StartsWith("fail ", Assert.Single(Events(broken)));
+        Assert.Contains("no jobs here", Events(broken)[0]);
     }
 
     private static string[] Events(string run) => MelrezoNode.Events(run);
+
+    [Fact]
+    public void Node_goes_on_polling_when_it_cannot_reconnect_after_timing_out()
+    {
+        using var node = new MelrezoNode();
+        node.Run(() => true, "set-apikey", "k1");
+        var timeout = Path.Combine(node.Folder, "timeout");
+        string run = null;
+
+        var exit = node.Run(() =>
+        {
+            if (run == null && node.Output.Contains("Reconnecting to Melrezo API failed"))
+            {
+                File.Delete(timeout);
+                run = node.AddRun("after", Package("late-job", "[ \"$1\" = list ] && echo '{\"Jobs\":[{\"JobType\":\"Late\"}]}'; exit 0"), """{"jobType":"Late","config":{}}""");
+            }
+            else if (run == null && node.Output.Contains("Connected to")) File.WriteAllText(timeout, "");
+            return run != null && Events(run).Any(e => e.StartsWith("exit"));
+        });
+
+        Assert.True(exit == 0, node.Output);
+        Assert.StartsWith("exit 0 ", Events(run)[^1]);
+    }
+
+    [Fact]
+    public async Task Package_cache_keeps_one_entry_for_a_version_installed_again_and_forgets_what_it_clears()
+    {
+        var cache = new Melrezo.Hosting.Packages.PackageCache(Directory.CreateTempSubdirectory("packages").FullName, new Melrezo.Hosting.Packages.ZipPackageReader(),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<Melrezo.Hosting.Packages.PackageCache>.Instance);
+        Stream Zip()
+        {
+            var buffer = new MemoryStream();
+            using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
+                foreach (var (file, text) in Package("twice", "echo '{\"Jobs\":[{\"JobType\":\"Twice\"}]}'"))
+                    using (var writer = new StreamWriter(zip.CreateEntry(file).Open())) writer.Write(text);
+            buffer.Position = 0;
+            return buffer;
+        }
+
+        await cache.Install(Zip());
+        await cache.Install(Zip());
+        Assert.Equal("Twice", Assert.Single(await cache.GetJobs()).JobType);
+        await cache.Clear();
+        Assert.Empty(await cache.GetPackages());
+    }
 
     [Fact]
     public void Node_with_a_refused_key_tells_how_to_set_one()

@@ -173,8 +173,16 @@ namespace Melrezo.Hosting
                     if (connectionTimedOut == 1)
                     {
                         logger.LogWarning("Node has timed out. Reconnecting to Melrezo...");
-                        await Connect();
-                        connectionFailure = false;
+                        try
+                        {
+                            await Connect();
+                            connectionFailure = false;
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.LogWarning($"Reconnecting to Melrezo API failed: {ex.Message}");
+                            connectionFailure = true;
+                        }
                     }
                 }
                 finally
@@ -289,7 +297,7 @@ namespace Melrezo.Hosting
                 catch (Exception ex)
                 {
                     logger.LogError(ex, $"{instance.InstanceId} {job.JobType} Failed to start");
-                    return;
+                    throw;
                 }
 
                 await progress.StartApp(runner.Pid);
@@ -308,6 +316,7 @@ namespace Melrezo.Hosting
             catch (Exception ex)
             {
                 this.logger?.LogError(ex, $"{instance.InstanceId} Unhandled exception:\n{ex}");
+                throw;
             }
         }
 

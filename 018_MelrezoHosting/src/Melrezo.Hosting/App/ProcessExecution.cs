@@ -137,6 +137,7 @@ namespace Melrezo.Hosting
                 if (!sysprocess.HasExited)
                 {
                     this.TimedOut = true;
+                    sysprocess.Kill(true);
                 }
                 else
                 {
@@ -144,7 +145,9 @@ namespace Melrezo.Hosting
                     this.ExitCode = sysprocess.ExitCode;
                 }
 
-                await Task.WhenAll(this.logTasks);
+                Task[] logged;
+                lock (this.logTasks) logged = this.logTasks.ToArray();
+                await Task.WhenAll(logged);
 
                 sysprocess.Close();
             }
@@ -166,7 +169,7 @@ namespace Melrezo.Hosting
 
                 if (this.onStdout != null)
                 {
-                    this.logTasks.Add(this.onStdout(this.stdoutIndex, e.Data));
+                    lock (this.logTasks) this.logTasks.Add(this.onStdout(this.stdoutIndex, e.Data));
                 }
 
                 Interlocked.Increment(ref this.stdoutIndex);
@@ -186,7 +189,7 @@ namespace Melrezo.Hosting
 
                 if (this.onStderr != null)
                 {
-                    this.logTasks.Add(this.onStderr(this.stderrIndex, e.Data));
+                    lock (this.logTasks) this.logTasks.Add(this.onStderr(this.stderrIndex, e.Data));
                 }
 
                 Interlocked.Increment(ref this.stderrIndex);

@@ -39,6 +39,10 @@ namespace Melrezo.Hosting.Packages
                 manifest = JsonConvert.DeserializeObject<PackageManifest>(await reader.ReadToEndAsync());
             }
             var path = System.IO.Path.Combine(root, manifest.Name, manifest.Version.ToString());
+            if (!System.IO.Path.GetFullPath(path).StartsWith(System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(root)) + System.IO.Path.DirectorySeparatorChar))
+            {
+                throw new PackageException("The package's name and version must name a folder inside the package folder.");
+            }
             if (Directory.Exists(path))
             {
                 Directory.Delete(path, true);

@@ -191,7 +191,7 @@ namespace Melrezo.Hosting.Packages
 
         private async Task NpmInstall(string path)
         {
-            Process process = new Process();
+            using Process process = new Process();
 
             if (OS.IsWindows())
             {
@@ -214,12 +214,21 @@ namespace Melrezo.Hosting.Packages
             process.Start();
 
             await process.WaitForExitAsync();
+
+            if (process.ExitCode != 0)
+            {
+                throw new PackageException($"npm install exited with code {process.ExitCode}");
+            }
         }
 
         public Task Clear()
         {
             Directory.Delete(this.Root, true);
             Directory.CreateDirectory(this.Root);
+            lock (packages)
+            {
+                packages.Clear();
+            }
             return Task.CompletedTask;
         }
 
@@ -252,6 +261,7 @@ namespace Melrezo.Hosting.Packages
 
             lock (packages)
             {
+                packages.RemoveAll(p => p.Path == packagePath);
                 packages.Add(package);
             }
 
