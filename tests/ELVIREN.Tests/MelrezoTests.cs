@@ -182,9 +182,9 @@ public class MelrezoTests
             JobType = "TableSync",
             TableSyncDetails = new[] { new { SourceTable = "Shops", DestinationTable = "Shops", CompareKeys = "Id" } },
         });
-        // the batch's build output (003/bin/<configuration>/net10.0) without Playwright's driver, which this job does not use
+        // the batch's build output (src/ELVIREN.Scrapers.Batch/bin/<configuration>/net10.0) without Playwright's driver, which this job does not use
         var tests = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-        var output = Path.Combine(tests.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "003_ELVIRENScrapersBatch", "bin", tests.Parent.Name, tests.Name);
+        var output = Path.Combine(tests.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "src", "ELVIREN.Scrapers.Batch", "bin", tests.Parent.Name, tests.Name);
         var package = Directory.CreateTempSubdirectory("batch-package").FullName;
         foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories).Where(f => !f.Contains("/.playwright/")))
         {
