@@ -24,7 +24,7 @@ namespace Melrezo.Hosting
         private readonly string apiKey;
         private readonly string nodeName;
         private readonly INodeClient api;
-        private readonly ResultsChannel api2;
+        private readonly ResultsChannel resultsChannel;
         private readonly IPackageCache packageCache;
         private readonly ILogger<NodeService> logger;
         private readonly RemoteShutdown shutdown;
@@ -37,13 +37,13 @@ namespace Melrezo.Hosting
 
         private readonly ConcurrentDictionary<string, SemaphoreSlim> packageLock = new ConcurrentDictionary<string, SemaphoreSlim>();
 
-        public NodeService(Uri apiUrl, string apiKey, string nodeName, INodeClient api, ResultsChannel api2, IPackageCache packageCache, ILogger<NodeService> logger, RemoteShutdown shutdown)
+        public NodeService(Uri apiUrl, string apiKey, string nodeName, INodeClient api, ResultsChannel resultsChannel, IPackageCache packageCache, ILogger<NodeService> logger, RemoteShutdown shutdown)
         {
             this.apiUrl = apiUrl;
             this.apiKey = apiKey;
             this.nodeName = nodeName;
             this.api = api ?? throw new ArgumentNullException(nameof(api));
-            this.api2 = api2 ?? throw new ArgumentNullException(nameof(api2));
+            this.resultsChannel = resultsChannel ?? throw new ArgumentNullException(nameof(resultsChannel));
             this.packageCache = packageCache ?? throw new ArgumentNullException(nameof(packageCache));
             this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
             this.shutdown = shutdown;
@@ -222,7 +222,7 @@ namespace Melrezo.Hosting
 
             if (instance != null)
             {
-                await using (var progress = await this.api2.ConnectAsync(instance.InstanceId, cancel))
+                await using (var progress = await this.resultsChannel.ConnectAsync(instance.InstanceId, cancel))
                 {
                     try
                     {
