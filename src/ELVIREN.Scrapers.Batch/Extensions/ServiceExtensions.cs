@@ -35,11 +35,11 @@ namespace ELVIREN.Scrapers.Batch.Extensions {
         private static void AddCarfaxScraper(IServiceCollection services) {
             services.AddKeyedScoped<ISocialMediaScraper>("Scraper.Carfax", (sp, key) => {
                 var logger = sp.GetService<ILogger<ELVIREN.Scrapers.Carfax.CarfaxScraper>>();
-                var proxies = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
-                var httpClient = ProxyUtils.GetProxies();
+                var credentials = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
+                var proxies = ProxyUtils.GetProxies();
                 var remoteURL = sp.GetRequiredService<IConfiguration>().GetSection("Playwright:RemoteURL").Value;
 
-                var renderer = new ELVIREN.Scrapers.Playwright.PlaywrightRendererWrapper(proxies, httpClient, false, logger, remoteURL);
+                var renderer = new ELVIREN.Scrapers.Playwright.PlaywrightRendererWrapper(credentials, proxies, false, logger, remoteURL);
                 return new ELVIREN.Scrapers.Carfax.CarfaxScraper(renderer, logger);
             });
         }
@@ -47,10 +47,10 @@ namespace ELVIREN.Scrapers.Batch.Extensions {
         private static void AddCarwiseScraper(IServiceCollection services) {
             services.AddKeyedScoped<ISocialMediaScraper>("Scraper.Carwise", (sp, key) => {
                 var logger = sp.GetService<ILogger<ELVIREN.Scrapers.Carwise.CarwiseScraper>>();
-                var proxies = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
-                var httpClient = ProxyUtils.GetProxies();
+                var credentials = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
+                var proxies = ProxyUtils.GetProxies();
 
-                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(proxies, httpClient, logger);
+                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(credentials, proxies, logger);
                 return new ELVIREN.Scrapers.Carwise.CarwiseScraper(renderer, logger);
             });
         }
@@ -58,10 +58,10 @@ namespace ELVIREN.Scrapers.Batch.Extensions {
         private static void AddDealerRaterScraper(IServiceCollection services) {
             services.AddKeyedScoped<ISocialMediaScraper>("Scraper.DealerRater", (sp, key) => {
                 var logger = sp.GetService<ILogger<ELVIREN.Scrapers.DealerRater.DealerRaterScraper>>();
-                var proxies = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
-                var httpClient = ProxyUtils.GetProxies();
+                var credentials = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
+                var proxies = ProxyUtils.GetProxies();
 
-                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(proxies, httpClient, logger);
+                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(credentials, proxies, logger);
                 return new ELVIREN.Scrapers.DealerRater.DealerRaterScraper(renderer, logger);
             });
         }
@@ -69,10 +69,10 @@ namespace ELVIREN.Scrapers.Batch.Extensions {
         private static void AddGoogleScraper(IServiceCollection services) {
             services.AddKeyedScoped<ISocialMediaScraper>("Scraper.Google", (sp, key) => {
                 var logger = sp.GetService<ILogger<ELVIREN.Scrapers.Google.GoogleScraper>>();
-                var proxies = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
-                var httpClient = ProxyUtils.GetProxies();
+                var credentials = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
+                var proxies = ProxyUtils.GetProxies();
 
-                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(proxies, httpClient, logger);
+                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(credentials, proxies, logger);
                 return new ELVIREN.Scrapers.Google.GoogleScraper(renderer, logger);
             });
         }
@@ -80,12 +80,12 @@ namespace ELVIREN.Scrapers.Batch.Extensions {
         private static void AddKukuiScraper(IServiceCollection services) {
             services.AddKeyedScoped<ISocialMediaScraper>("Scraper.Kukui", (sp, key) => {
                 var logger = sp.GetService<ILogger<ELVIREN.Scrapers.Kukui.KukuiScraper>>();
-                var proxies = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
-                var httpClient = ProxyUtils.GetProxies();
+                var credentials = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
+                var proxies = ProxyUtils.GetProxies();
                 var remoteURL = sp.GetRequiredService<IConfiguration>().GetSection("Playwright:RemoteURL").Value;
 
-                var httpClientRenderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(proxies, httpClient, logger);
-                var playwrightClientRenderer = new ELVIREN.Scrapers.Playwright.PlaywrightRendererWrapper(proxies, httpClient, false, logger, remoteURL);
+                var httpClientRenderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(credentials, proxies, logger);
+                var playwrightClientRenderer = new ELVIREN.Scrapers.Playwright.PlaywrightRendererWrapper(credentials, proxies, false, logger, remoteURL);
 
                 var renderer = new HybridClientRenderer(httpClientRenderer, playwrightClientRenderer);
                 return new ELVIREN.Scrapers.Kukui.KukuiScraper(renderer, logger);
@@ -95,10 +95,10 @@ namespace ELVIREN.Scrapers.Batch.Extensions {
         private static void AddLoc8NearMeScraper(IServiceCollection services) {
             services.AddKeyedScoped<ISocialMediaScraper>("Scraper.Loc8NearMe", (sp, key) => {
                 var logger = sp.GetService<ILogger<ELVIREN.Scrapers.Loc8NearMe.Loc8NearMeScraper>>();
-                var proxies = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
-                var httpClient = ProxyUtils.GetProxies();
+                var credentials = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
+                var proxies = ProxyUtils.GetProxies();
 
-                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(proxies, httpClient, logger);
+                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(credentials, proxies, logger);
                 return new ELVIREN.Scrapers.Loc8NearMe.Loc8NearMeScraper(renderer, logger);
             });
         }
@@ -106,10 +106,10 @@ namespace ELVIREN.Scrapers.Batch.Extensions {
         private static void AddRepairPALScraper(IServiceCollection services) {
             services.AddKeyedScoped<ISocialMediaScraper>("Scraper.RepairPAL", (sp, key) => {
                 var logger = sp.GetService<ILogger<ELVIREN.Scrapers.RepairPAL.RepairPALScraper>>();
-                var proxies = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
-                var httpClient = ProxyUtils.GetProxies();
+                var credentials = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
+                var proxies = ProxyUtils.GetProxies();
 
-                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(proxies, httpClient, logger);
+                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(credentials, proxies, logger);
                 return new ELVIREN.Scrapers.RepairPAL.RepairPALScraper(renderer, logger);
             });
         }
@@ -117,13 +117,13 @@ namespace ELVIREN.Scrapers.Batch.Extensions {
         private static void AddSureCriticScraper(IServiceCollection services) {
             services.AddKeyedScoped<ISocialMediaScraper>("Scraper.SureCritic", (sp, key) => {
                 var logger = sp.GetService<ILogger<ELVIREN.Scrapers.SureCritic.SureCriticScraper>>();
-                var proxies = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
-                var httpClient = ProxyUtils.GetProxies();
+                var credentials = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
+                var proxies = ProxyUtils.GetProxies();
                 IEnumerable<KeyValuePair<string, string>> headers = new Dictionary<string, string> {
                     { "X-Requested-With", "XMLHttpRequest" }
                 };
 
-                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(proxies, httpClient, headers, logger);
+                var renderer = new ELVIREN.Scrapers.HttpClient.HttpClientRendererWrapper(credentials, proxies, headers, logger);
                 return new ELVIREN.Scrapers.SureCritic.SureCriticScraper(renderer, logger);
             });
         }
@@ -131,11 +131,11 @@ namespace ELVIREN.Scrapers.Batch.Extensions {
         private static void AddYelpScraper(IServiceCollection services) {
             services.AddKeyedScoped<ISocialMediaScraper>("Scraper.Yelp", (sp, key) => {
                 var logger = sp.GetService<ILogger<ELVIREN.Scrapers.Yelp.YelpScraper>>();
-                var proxies = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
-                var httpClient = ProxyUtils.GetProxies();
+                var credentials = sp.GetRequiredService<IOptions<ProxyCredentials>>().Value;
+                var proxies = ProxyUtils.GetProxies();
                 var remoteURL = sp.GetRequiredService<IConfiguration>().GetSection("Playwright:RemoteURL").Value;
 
-                var renderer = new ELVIREN.Scrapers.Playwright.PlaywrightRendererWrapper(proxies, httpClient, false, logger, remoteURL);
+                var renderer = new ELVIREN.Scrapers.Playwright.PlaywrightRendererWrapper(credentials, proxies, false, logger, remoteURL);
                 return new ELVIREN.Scrapers.Yelp.YelpScraper(renderer, logger);
             });
         }
