@@ -48,7 +48,7 @@ public class SocialMediaDataRepository : ISocialMediaDataRepository
     {
         var sql = $"SELECT * FROM {options.TableName} WHERE AccountID=@AccountID";
         using var sda_AutoRepairSMS = new SqlDataAdapter(sql, _connStrings.CSI03ConnectionString);
-        sda_AutoRepairSMS.SelectCommand.Parameters.AddWithValue("@AccountID", (object)accountId ?? string.Empty);
+        sda_AutoRepairSMS.SelectCommand.Parameters.AddWithValue("@AccountID", accountId ?? string.Empty);
         DataTable dt = new DataTable();
         sda_AutoRepairSMS.Fill(dt);
         logger.LogInformation("{Count} rows found for {CustomerID} from {Table}", dt.Rows.Count, accountId, options.TableName);

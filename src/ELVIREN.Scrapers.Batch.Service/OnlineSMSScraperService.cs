@@ -157,14 +157,14 @@ public class OnlineSMSScraperService : OnlineSMSMapper
 
     private DataTable GetUniqueData(DataTable live, DataRow drAccount, IExistingDataValidator validator)
     {
-        var vinTableScema = validator.GetSchema();
+        var uniqueData = validator.GetSchema();
 
         int matchCount = 0;
 
         // iterate through each rows
         foreach (DataRow liveRow in live.Rows)
         {
-            var expRow = vinTableScema.NewRow();
+            var expRow = uniqueData.NewRow();
 
             // populate the row with scraped data
             StraightMap(liveRow, expRow);
@@ -182,7 +182,7 @@ public class OnlineSMSScraperService : OnlineSMSMapper
             }
             else
             {
-                vinTableScema.Rows.Add(expRow);
+                uniqueData.Rows.Add(expRow);
             }
         }
 
@@ -190,7 +190,7 @@ public class OnlineSMSScraperService : OnlineSMSMapper
         {
             _logger.LogDebug("{MatchFound}/{Total} existing match found", matchCount, live.Rows.Count);
         }
-        return vinTableScema;
+        return uniqueData;
     }
 
     public ExistingDataValidator GetExistingDataValidator(string accountId, string tableName, string compareKeys)

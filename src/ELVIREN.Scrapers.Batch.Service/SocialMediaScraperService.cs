@@ -195,7 +195,7 @@ public class SocialMediaScraperService : SocialMediaMapper
 
     private DataTable GetUniqueData(DataTable live, DataRow drAccount, ExistingDataValidator validator)
     {
-        var vinTableScema = validator.GetSchema();
+        var uniqueData = validator.GetSchema();
 
         int matchCount = 0;
         var now = DateTime.Now;
@@ -203,7 +203,7 @@ public class SocialMediaScraperService : SocialMediaMapper
         // iterate through each rows
         foreach (DataRow liveRow in live.Rows)
         {
-            var expRow = vinTableScema.NewRow();
+            var expRow = uniqueData.NewRow();
 
             // populate the row with scraped data
             StraightMap(liveRow, expRow);
@@ -221,7 +221,7 @@ public class SocialMediaScraperService : SocialMediaMapper
             }
             else
             {
-                vinTableScema.Rows.Add(expRow);
+                uniqueData.Rows.Add(expRow);
             }
         }
 
@@ -229,7 +229,7 @@ public class SocialMediaScraperService : SocialMediaMapper
         {
             _logger.LogDebug("{MatchFound} existing match found", matchCount);
         }
-        return vinTableScema;
+        return uniqueData;
     }
 
     public virtual ColumnDataRowComparer Comparer { get; }

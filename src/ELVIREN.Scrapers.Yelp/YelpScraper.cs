@@ -57,22 +57,22 @@ namespace ELVIREN.Scrapers.Yelp
 
         private string ExtractPage(HtmlNode root, DataTable table, IExistingDataValidator validator)
         {
-            var hotels = root.SelectNodes("//ul/li[contains(@class,'y-css-1sqelp2')]/div[contains(@class, 'y-css-mhg9c5')]");
-            if (hotels == null)
+            var reviews = root.SelectNodes("//ul/li[contains(@class,'y-css-1sqelp2')]/div[contains(@class, 'y-css-mhg9c5')]");
+            if (reviews == null)
             {
                 return "";
             }
-            var newData = new List<DataRow>(hotels.Count);
+            var newData = new List<DataRow>(reviews.Count);
 
-            foreach (var hotel in hotels)
+            foreach (var review in reviews)
             {
-                string ratings = hotel.SelectSingleNode(".//div[contains(@class,'y-css-dnttlc')]").GetAttributeValue("aria-label", "");
-                string name = hotel.SelectSingleNode(".//a[@class='y-css-1x1e1r2']").GetDirectInnerText();
-                string[] location = (hotel.SelectSingleNode(".//span[contains(@class, 'y-css-1wfz87z')]")?.GetDirectInnerText() ?? "").Split(',');
+                string ratings = review.SelectSingleNode(".//div[contains(@class,'y-css-dnttlc')]").GetAttributeValue("aria-label", "");
+                string name = review.SelectSingleNode(".//a[@class='y-css-1x1e1r2']").GetDirectInnerText();
+                string[] location = (review.SelectSingleNode(".//span[contains(@class, 'y-css-1wfz87z')]")?.GetDirectInnerText() ?? "").Split(',');
                 string city = location.ElementAtOrDefault(0);
                 string state = location.ElementAtOrDefault(1) ?? "";
-                string date = hotel.SelectSingleNode(".//span[contains(@class, 'y-css-1d8mpv1')]").GetDirectInnerText();
-                string content = hotel.SelectSingleNode(".//div[contains(@class, 'y-css-1pnalxe')]/p/span[contains(@class, 'raw__09f24__T4Ezm')]").GetDirectInnerText();
+                string date = review.SelectSingleNode(".//span[contains(@class, 'y-css-1d8mpv1')]").GetDirectInnerText();
+                string content = review.SelectSingleNode(".//div[contains(@class, 'y-css-1pnalxe')]/p/span[contains(@class, 'raw__09f24__T4Ezm')]").GetDirectInnerText();
 
                 DataRow row = table.NewRow();
                 row["Name"] = ReviewUtils.FormatText(name);
